@@ -141,7 +141,7 @@ namespace domain_bu
 						}
 						if (_args.Contains("--ftp-password"))
 						{
-							m_backupOptions.SetDumpFtpLogin("--ftp-password");
+							m_backupOptions.SetDumpFtpPassword(_args["--ftp-password"]);
 						}
 					}
 					break;
@@ -162,7 +162,7 @@ namespace domain_bu
 						}
 						if (_args.Contains("--ftp-password"))
 						{
-							m_importOptions.SetDumpFtpLogin("--ftp-password");
+							m_importOptions.SetDumpFtpPassword(_args["--ftp-password"]);
 						}
 
 						m_importOptions.SetFileDestination(_args["--dump-file"]);
