@@ -7,17 +7,12 @@ namespace pmm_back_compat_common
 {
 	public class PmmCliException : Exception
 	{
-		private int m_errCode;
-
 		public PmmCliException(int errCode, string message) : base(message)
 		{
-			m_errCode = errCode;
+			ErrCode = errCode;
 		}
 
-		public int ErrCode
-		{
-			get { return m_errCode; }
-		}
+		public int ErrCode { get; }
 	}
 
 	public static class PmmCliUtils

@@ -9,18 +9,22 @@ namespace domain_bu.Tests
 	public class ProgramTests
 	{
 		private const string Deprecated = "Utility domain_bu.exe is deprecated\n";
+		private const string Restored = Deprecated + "Checking status...\nDomains restored\n";
+		private string m_home = Directory.CreateTempSubdirectory().FullName;
 
 		/// <summary>
-		/// Runs domain_bu as a user does, with pmmcli nowhere, and gives its exit code and output.
+		/// Runs domain_bu as a user does, against the pmmcli stand-in kept in m_home, and gives its
+		/// exit code and output.
 		/// </summary>
-		private static (int, string) Run(params string[] args)
+		private (int, string) Run(params string[] args)
 		{
 			ProcessStartInfo info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "domain_bu"));
 			foreach (string arg in args)
 			{
 				info.ArgumentList.Add(arg);
 			}
-			info.Environment["PMMCLI"] = "/nonexistent/pmmcli";
+			info.Environment["PMMCLI"] = Path.Combine(AppContext.BaseDirectory, "pmmcli");
+			info.Environment["PMMCLI_HOME"] = m_home;
 			info.RedirectStandardOutput = true;
 			info.RedirectStandardError = true;
 			using (Process process = Process.Start(info))
@@ -29,6 +33,20 @@ namespace domain_bu.Tests
 				process.WaitForExit();
 				return (process.ExitCode, output);
 			}
+		}
+
+		/// <summary>
+		/// Backs up a domain made present and gives the dump file that the finished message names.
+		/// </summary>
+		private string Backup(string domain)
+		{
+			Directory.CreateDirectory(Path.Combine(m_home, "domains", domain));
+			(int code, string output) = Run("--backup", "--domain-name", domain);
+			Assert.Equal(0, code);
+			Assert.StartsWith(Deprecated + "Checking status...\nDump saved to ", output);
+			string file = output.Split("Dump saved to ")[1].Trim();
+			Assert.True(File.Exists(file));
+			return file;
 		}
 
 		[Fact]
@@ -69,6 +87,53 @@ namespace domain_bu.Tests
 		public void UnknownCommandFails()
 		{
 			Assert.Equal((1, Deprecated + "Error: Unexpected command --frobnicate\n"), Run("--frobnicate"));
+		}
+
+		[Fact]
+		public void BackupSavesDumpAndAbsentDomainFails()
+		{
+			Backup("a.test");
+			Assert.Equal((11, Deprecated + "Error: Domain b.test is not present\n"), Run("--backup", "--domain-name", "b.test"));
+		}
+
+		[Fact]
+		public void FtpBackupLandsOnFtpStorage()
+		{
+			Directory.CreateDirectory(Path.Combine(m_home, "domains", "a.test"));
+			string file = Path.Combine(m_home, "ftp", "h.test", "dir", "site.xml");
+			Assert.Equal((0, Deprecated + "Checking status...\nDump saved to " + file + " for u\n"),
+				Run("--ftp-backup", "--domain-name", "a.test", "--dump-file", "x", "--ftp-server", "h.test", "--ftp-path", "/dir/site.xml", "--ftp-login", "u", "--ftp-password", "p"));
+			Assert.True(File.Exists(file));
+		}
+
+		[Fact]
+		public void DumpInfoListsDomains()
+		{
+			(int code, string output) = Run("--get-dump-info", "--dump-file", Backup("a.test"));
+			Assert.Equal(0, code);
+			Assert.Contains("<domain>a.test</domain>", output);
+		}
+
+		[Fact]
+		public void FtpDownloadCopiesDumpToFile()
+		{
+			string dir = Directory.CreateDirectory(Path.Combine(m_home, "ftp", "h.test", "dir")).FullName;
+			File.WriteAllText(Path.Combine(dir, "site.xml"), "<dump />");
+			string file = Path.Combine(m_home, "local.xml");
+			Assert.Equal((0, Deprecated), Run("--ftp-download", "--ftp-server", "h.test", "--ftp-path", "/dir/site.xml", "--ftp-login", "u", "--ftp-password", "p", "--dump-file", file));
+			Assert.Equal("<dump />", File.ReadAllText(file));
+		}
+
+		[Fact]
+		public void RestoreResubmitsOnConflictAndCreatesAbsentDomain()
+		{
+			string dump = Backup("a.test");
+			Assert.Equal((0, Restored), Run("--restore", "--dump-file", dump, "--domain-name", "a.test"));
+			Assert.Single(Directory.GetFiles(Path.Combine(m_home, "sessions")));
+
+			Directory.Delete(Path.Combine(m_home, "domains", "a.test"));
+			Assert.Equal((0, Restored), Run("--restore", "--dump-file", dump, "--domain-name", "a.test"));
+			Assert.True(Directory.Exists(Path.Combine(m_home, "domains", "a.test")));
 		}
 	}
 }

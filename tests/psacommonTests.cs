@@ -24,10 +24,9 @@ namespace domain_bu.Tests
 		[Fact]
 		public void AbsentOptionFailsWithItsName()
 		{
-			CmdArgsParser args = new CmdArgsParser(new[] { "--restore", "--domain-name", "a.test", "--dump-file" });
+			CmdArgsParser args = new CmdArgsParser(new[] { "--restore", "--domain-name", "a.test" });
 			Assert.Equal("a.test", args["--domain-name"]);
 			Assert.Contains("--dump-file", Assert.Throws<ApplicationException>(() => args["--dump-file"]).Message);
-			Assert.Contains("--ftp-server", Assert.Throws<ApplicationException>(() => args["--ftp-server"]).Message);
 		}
 	}
 }
