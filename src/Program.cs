@@ -328,7 +328,7 @@ namespace domain_bu
 			{
 				PmmCliResponseParser statusObj = PmmCliUtils.RunPmmCli(getStatusCmd, null);
 				Console.WriteLine("Checking status...");
-				if (statusObj.IsFinishd())
+				if (statusObj.IsFinished())
 				{
 					Console.WriteLine(statusObj.GetFinishedMessage());
 					return statusObj;

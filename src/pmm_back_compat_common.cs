@@ -85,7 +85,7 @@ namespace pmm_back_compat_common
 			return m_response.Element("restoring-conflicts") != null;
 		}
 
-		public bool IsFinishd()
+		public bool IsFinished()
 		{
 			return (string)m_response.Element("task-status") == "finished";
 		}
