@@ -196,13 +196,12 @@ namespace domain_bu
 				throw new PmmCliException(1, "File '" + path + "' not found");
 			}
 
-			DateTime t = fi.CreationTime;
 			// Ticks count 100 ns units, so dividing the tick difference by 10,000,000 gives whole
 			// seconds since the Unix epoch. For example, 1970-01-02 00:00:00 UTC prints 86400.
-			DateTime tutc = t.ToUniversalTime();
+			DateTime tutc = fi.CreationTime.ToUniversalTime();
 
 			// seconds from 01.01.1970 00:00:00 +0000
-			Console.WriteLine(((tutc.Ticks - (new DateTime(1970, 1, 1)).Ticks) / 10000000).ToString());
+			Console.WriteLine(((tutc.Ticks - DateTime.UnixEpoch.Ticks) / TimeSpan.TicksPerSecond).ToString());
 		}
 
 		private void PrintVersion()
